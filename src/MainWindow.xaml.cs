@@ -26,7 +26,7 @@ namespace ExcelInstaller
         private string szOfficeRegKeyVersions { get; } = "12.0,14.0,15.0,16.0";
         private string szXll32Bit { get; } = "Nordalix-AddIn.xll";
         private string szXll64Bit { get; } = "Nordalix-AddIn64.xll";
-        private string szFolder { get; } = Environment.CurrentDirectory + @"\Packages\";
+        private string szPackagesFolder { get; } = Environment.CurrentDirectory + @"\Packages\";
         private string refFolder { get; } = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\Microsoft\AddIns\";
 
         public MainWindow()
@@ -70,7 +70,7 @@ namespace ExcelInstaller
 
         private void CopyXLL(string destination, ARC aRC)
         {
-            string sourceFile = szFolder + (aRC == ARC.x64 ? szXll64Bit : szXll32Bit);
+            string sourceFile = szPackagesFolder + (aRC == ARC.x64 ? szXll64Bit : szXll32Bit);
             try
             {
                 System.IO.File.Copy(sourceFile, destination, true);
@@ -151,11 +151,11 @@ namespace ExcelInstaller
 
                                     try
                                     {
-                                        RegistryKey AlgoFolder = Registry.CurrentUser.OpenSubKey("Software", true).CreateSubKey("APIBridge");
+                                        RegistryKey APIBridgeKey = Registry.CurrentUser.OpenSubKey("Software", true).CreateSubKey("APIBridge");
                                         
-                                        AlgoFolder.SetValue("ExecR1", "0");
-                                        AlgoFolder.SetValue("CycleR2", "0");
-                                        AlgoFolder.Close();
+                                        APIBridgeKey.SetValue("ExecR1", "0");
+                                        APIBridgeKey.SetValue("CycleR2", "0");
+                                        APIBridgeKey.Close();
                                     }
                                     catch (Exception)
                                     {
@@ -331,8 +331,8 @@ namespace ExcelInstaller
 
             if (nVersion >= 14)
             {
-                RegistryKey OOTKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
-                RegistryKey OutlookKey = OOTKey.OpenSubKey("Software\\Microsoft\\Office\\" + szOfficeVersionKey + "\\Outlook", false);
+                RegistryKey LocalMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
+                RegistryKey OutlookKey = LocalMachineKey.OpenSubKey("Software\\Microsoft\\Office\\" + szOfficeVersionKey + "\\Outlook", false);
                 bSuccessChkBit = false;
 
                 if (OutlookKey != null)
@@ -358,8 +358,8 @@ namespace ExcelInstaller
                 {
                     if (Environment.Is64BitOperatingSystem)
                     {
-                        OOTKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-                        OutlookKey = OOTKey.OpenSubKey("Software\\Microsoft\\Office\\" + szOfficeVersionKey + "\\Outlook", false);
+                        LocalMachineKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+                        OutlookKey = LocalMachineKey.OpenSubKey("Software\\Microsoft\\Office\\" + szOfficeVersionKey + "\\Outlook", false);
                         if (OutlookKey != null)
                         {
                             object oBitness = OutlookKey.GetValue("Bitness");
