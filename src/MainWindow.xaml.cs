@@ -106,7 +106,7 @@ namespace ExcelInstaller
                                 string[] names = Options.GetValueNames();
                                 bool bRegisteredAddin = false;
                                 int iKeyNumber = -1;
-                                string refLocation = refFolder.ToString() + (aRC == ARC.x32 ? szXll32Bit.ToString() : szXll64Bit.ToString());
+                                string refLocation = refFolder + (aRC == ARC.x32 ? szXll32Bit : szXll64Bit);
 
                                 foreach (string name in names)
                                 {
@@ -200,8 +200,8 @@ namespace ExcelInstaller
             {
                 List<string> keyFilters;
                
-                string refxll32Location = refFolder.ToString() + szXll32Bit.ToString();
-                string refxll64Location = refFolder.ToString() + szXll64Bit.ToString();
+                string refxll32Location = refFolder + szXll32Bit;
+                string refxll64Location = refFolder + szXll64Bit;
 
                 if (szOfficeRegKeyVersions.Length > 0)
                 {
@@ -283,8 +283,8 @@ namespace ExcelInstaller
 
             try
             {
-                string refxll32Location = refFolder.ToString() + szXll32Bit.ToString();
-                string refxll64Location = refFolder.ToString() + szXll64Bit.ToString();
+                string refxll32Location = refFolder + szXll32Bit;
+                string refxll64Location = refFolder + szXll64Bit;
 
                 if (szOfficeRegKeyVersions.Length > 0)
                 {
