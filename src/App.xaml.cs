@@ -1,9 +1,4 @@
 using System.Windows;
-using System.Security;
-using Microsoft.Win32;
-using System.Windows.Controls;
-using System.Runtime;
-using System.Security.Principal;
 
 namespace ExcelInstaller
 {

@@ -2,13 +2,8 @@ using System;
 using System.Security;
 using Microsoft.Win32;
 using System.Windows;
-using System.Windows.Controls;
 using System.Collections.Generic;
 using System.Linq;
-using System.Data;
-using System.Runtime;
-using System.IO;
-using System.Security.Principal;
 
 namespace ExcelInstaller
 {
